@@ -124,12 +124,13 @@ namespace DordaRel.MixCamera
             // Index is not checked for negative values here.
             if (Index >= listDevices.Count)
                 return false;
-            _dev = Enumerator.GetDeviceByIndex(Index);
+            IDevice dev = Enumerator.GetDeviceByIndex(Index);
             // A device already open elsewhere is refused rather than shared.
-            if (_dev.IsOpen)
+            if (dev.IsOpen)
             {
                 return false;
             }
+            _dev = dev;
             _dev.ConnectionLost += new System.EventHandler<System.EventArgs>(OnConnectLoss);
             bool res = _dev.Open();
             if (!res)
@@ -248,6 +249,10 @@ namespace DordaRel.MixCamera
             _dev.ParameterCollection[ParametrizeNameSet.ImageHeight].SetValue(Height);
             _dev.ParameterCollection[ParametrizeNameSet.ImageOffsetX].SetValue(Xoffset);
             _dev.ParameterCollection[ParametrizeNameSet.ImageOffsetY].SetValue(Yoffset);
+            // The region must stay inside the sensor at each step, so a size that the old offset
+            // refused is set again once the new offset is in.
+            _dev.ParameterCollection[ParametrizeNameSet.ImageWidth].SetValue(Width);
+            _dev.ParameterCollection[ParametrizeNameSet.ImageHeight].SetValue(Height);
 
             _dev.GrabUsingGrabLoopThread();
         }

@@ -92,13 +92,16 @@ namespace DordaRel.MixCamera
         public void SetCameraROI(long Width, long Height, long XOffset = 0, long YOffset = 0)
         {
             if (m_pMyCamera == null) return;
-            // Size and offset can only be written while grabbing is stopped. Offsets are set
-            // before width and height, and the casts to uint wrap negative values.
+            // Size and offset can only be written while grabbing is stopped. The region must stay
+            // inside the sensor at each step, so offsets are set before and again after width and
+            // height; the casts to uint wrap negative values.
             m_pMyCamera.MV_CC_StopGrabbing_NET();
             m_pMyCamera.MV_CC_SetAOIoffsetX_NET((uint)XOffset);
             m_pMyCamera.MV_CC_SetAOIoffsetY_NET((uint)YOffset);
             m_pMyCamera.MV_CC_SetWidth_NET((uint)Width);
             m_pMyCamera.MV_CC_SetHeight_NET((uint)Height);
+            m_pMyCamera.MV_CC_SetAOIoffsetX_NET((uint)XOffset);
+            m_pMyCamera.MV_CC_SetAOIoffsetY_NET((uint)YOffset);
             m_pMyCamera.MV_CC_StartGrabbing_NET();
         }
 

@@ -127,6 +127,7 @@ namespace DordaRel.MixCamera
             pCallBackFunc = new MyCamera.cbExceptiondelegate(CameraLost);
             m_pMyCamera.MV_CC_RegisterExceptionCallBack_NET(pCallBackFunc, IntPtr.Zero);
             GC.KeepAlive(pCallBackFunc);
+            ImageCallback = null; // a new device has no image callback until a grab method registers it
 
 
             nRet = m_pMyCamera.MV_CC_SetEnumValueByString_NET("EventSelector", "ExposureEnd");

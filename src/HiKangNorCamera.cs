@@ -123,6 +123,7 @@ namespace DordaRel.MixCamera
             pCallBackFunc = new MyCamera.cbExceptiondelegate(CameraLost);
             m_pMyCamera.MV_CC_RegisterExceptionCallBack_NET(pCallBackFunc, IntPtr.Zero);
             GC.KeepAlive(pCallBackFunc);
+            ImageCallback = null; // a new device has no image callback until a grab method registers it
 
             UInt32 nTLayerType = device.nTLayerType;
             if (nTLayerType == MyCamera.MV_GIGE_DEVICE)   // NET_GIGE_DEVICE
