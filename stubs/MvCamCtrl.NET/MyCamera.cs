@@ -145,7 +145,6 @@ namespace MvCamCtrl.NET
         #region Fields
         private SimCamera camera;
         private bool isOpen;
-        private uint triggerSource = 7;
         private cbOutputExdelegate imageCallback;
         private IntPtr imageUser;
         private cbExceptiondelegate exceptionCallback;
@@ -358,7 +357,7 @@ namespace MvCamCtrl.NET
             {
                 if (nValue > 1)
                     return false;
-                camera.SetTrigger(nValue == 1, triggerSource == 7);
+                camera.SetTrigger(nValue == 1, camera.SoftwareSource);
                 return true;
             });
         }
@@ -372,7 +371,6 @@ namespace MvCamCtrl.NET
             {
                 if (nValue > 7)
                     return false;
-                triggerSource = nValue;
                 camera.SetTrigger(camera.TriggerOn, nValue == 7);
                 return true;
             });

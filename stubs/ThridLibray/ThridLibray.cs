@@ -162,7 +162,7 @@ namespace ThridLibray
         {
             if (!device.IsOpen)
                 return false;
-            device.Camera.SetTrigger(false, true);
+            device.Camera.SetTrigger(false, device.Camera.SoftwareSource);
             return true;
         }
     }
