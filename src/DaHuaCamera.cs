@@ -239,9 +239,10 @@ namespace DordaRel.MixCamera
             }
 
             // Image size can only be changed while the stream is stopped, so grabbing stops first
-            // and restarts after.
+            // and restarts after, always with the frame handler attached.
             if (_dev.IsGrabbing)
             {
+                _dev.StreamGrabber.ImageGrabbed -= OnImageGrabbed;
                 _dev.ShutdownGrab();
             }
 
@@ -254,6 +255,7 @@ namespace DordaRel.MixCamera
             _dev.ParameterCollection[ParametrizeNameSet.ImageWidth].SetValue(Width);
             _dev.ParameterCollection[ParametrizeNameSet.ImageHeight].SetValue(Height);
 
+            _dev.StreamGrabber.ImageGrabbed += OnImageGrabbed;
             _dev.GrabUsingGrabLoopThread();
         }
 
@@ -383,7 +385,7 @@ namespace DordaRel.MixCamera
             {
                 // Reset before each trigger so an earlier exposure end is not counted.
                 isExpEnd = false;
-                if (!_dev.ExecuteSoftwareTrigger())
+                if (!_dev.ExecuteSoftwareTrigger() && Debugger.IsAttached)
                 {
                     Debugger.Break();
                 }

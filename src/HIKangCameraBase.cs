@@ -94,7 +94,8 @@ namespace DordaRel.MixCamera
             if (m_pMyCamera == null) return;
             // Size and offset can only be written while grabbing is stopped. The region must stay
             // inside the sensor at each step, so offsets are set before and again after width and
-            // height; the casts to uint wrap negative values.
+            // height; the casts to uint wrap negative values. Grabbing restarts only while the
+            // image callback that the SDK calls is still held.
             m_pMyCamera.MV_CC_StopGrabbing_NET();
             m_pMyCamera.MV_CC_SetAOIoffsetX_NET((uint)XOffset);
             m_pMyCamera.MV_CC_SetAOIoffsetY_NET((uint)YOffset);
@@ -102,7 +103,8 @@ namespace DordaRel.MixCamera
             m_pMyCamera.MV_CC_SetHeight_NET((uint)Height);
             m_pMyCamera.MV_CC_SetAOIoffsetX_NET((uint)XOffset);
             m_pMyCamera.MV_CC_SetAOIoffsetY_NET((uint)YOffset);
-            m_pMyCamera.MV_CC_StartGrabbing_NET();
+            if (ImageCallback != null)
+                m_pMyCamera.MV_CC_StartGrabbing_NET();
         }
 
         /// <summary>
@@ -301,8 +303,8 @@ namespace DordaRel.MixCamera
         public void StopContinus()
         {
             _imageDele = null;
-            // Only the managed reference is dropped; the next grab method registers a new
-            // callback.
+            // Only the managed reference is dropped, so grabbing stays stopped until the next grab
+            // method registers a new callback.
             ImageCallback = null;
             if (m_pMyCamera != null)
                 m_pMyCamera.MV_CC_StopGrabbing_NET();

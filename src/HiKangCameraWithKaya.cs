@@ -111,7 +111,7 @@ namespace DordaRel.MixCamera
             if (nRet != MyCamera.MV_OK)
             {
                 LogHelper.Info("\r\n 相机出错2:" + nRet.ToString());
-                throw new Exception("Create camera fail");
+                return false;
             }
 
             //ch:打开设备 | en:Open device
@@ -134,6 +134,7 @@ namespace DordaRel.MixCamera
             if (MyCamera.MV_OK != nRet)
             {
                 LogHelper.Info("\r\n 相机出错4:" + nRet.ToString());
+                CloseCamera();
                 return false;
             }
             //ch:打开事件通知 | en:open event notification
@@ -141,6 +142,7 @@ namespace DordaRel.MixCamera
             if (MyCamera.MV_OK != nRet)
             {
                 LogHelper.Info("\r\n 相机出错5:" + nRet.ToString());
+                CloseCamera();
                 return false;
             }
 
@@ -150,6 +152,7 @@ namespace DordaRel.MixCamera
             if (MyCamera.MV_OK != nRet)
             {
                 LogHelper.Info("\r\n 相机出错6:" + nRet.ToString());
+                CloseCamera();
                 return false;
             }
 

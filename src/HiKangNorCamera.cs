@@ -149,12 +149,14 @@ namespace DordaRel.MixCamera
             nRet = m_pMyCamera.MV_CC_SetEnumValueByString_NET("EventSelector", "ExposureEnd");
             if (MyCamera.MV_OK != nRet)
             {
+                CloseCamera();
                 return false;
             }
             // 打开事件通知
             nRet = m_pMyCamera.MV_CC_SetEnumValueByString_NET("EventNotification", "On");
             if (MyCamera.MV_OK != nRet)
             {
+                CloseCamera();
                 return false;
             }
 
@@ -163,6 +165,7 @@ namespace DordaRel.MixCamera
             nRet = m_pMyCamera.MV_CC_RegisterEventCallBackEx_NET("ExposureEnd", EventCallback, IntPtr.Zero);
             if (MyCamera.MV_OK != nRet)
             {
+                CloseCamera();
                 return false;
             }
 

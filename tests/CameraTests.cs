@@ -184,6 +184,12 @@ namespace DordaRel.MixCamera.Tests
                 Assert.Equal(full.Width, back.Width);
                 Assert.Equal(full.Height, back.Height);
                 Assert.Equal((byte)(region.DataBuffer[0] + 1 - 10 - 20), back.DataBuffer[0]);
+
+                // From free run into trigger mode, with the region set before the next capture.
+                camera.GetLastImageInFreeRun();
+                camera.SetCameraTriggeMode(true);
+                camera.SetCameraROI(64, 48, 10, 20);
+                Assert.Equal(64, camera.GetLastImageInTrigger().Width);
             });
         }
 
