@@ -160,7 +160,8 @@ namespace DordaRel.MixCamera
             memoryStream.Write(pixsData, 0, len_total);
             memoryStream.Flush();
             // The stream must stay open while this bitmap is alive, since GDI+ reads the image
-            // from it.
+            // from it. The blank bitmap that was saved to it is no longer needed.
+            bitmap.Dispose();
             bitmap = new Bitmap(memoryStream);
 
         }
