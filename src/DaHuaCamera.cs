@@ -36,7 +36,7 @@ namespace DordaRel.MixCamera
         private EventHandler<ImageBuffer> _ContinusEvent = null;
         private Mutex m_mutex = new Mutex();
         private IDevice _dev = null;
-        private ImageBuffer cureFrame = null;
+        private ImageBuffer curFrame = null;
         /// <summary>
         /// Set by the grab callback and polled by the waiting methods to detect a new frame.
         /// </summary>
@@ -296,7 +296,7 @@ namespace DordaRel.MixCamera
                 }
                 count++;
             }
-            return cureFrame;
+            return curFrame;
         }
         /// <summary>
         /// 连续采集 结果输出到回调中 不会因为切换相机丢图
@@ -354,7 +354,7 @@ namespace DordaRel.MixCamera
                 }
                 count++;
             }
-            return cureFrame;
+            return curFrame;
         }
 
         /// <summary>
@@ -497,15 +497,15 @@ namespace DordaRel.MixCamera
         {
             m_mutex.WaitOne();
             // The frame wraps the grab result's array without copying it.
-            cureFrame = new ImageBuffer() { DataBuffer = eventArgs.GrabResult.Image, Width = eventArgs.GrabResult.Width, Height = eventArgs.GrabResult.Height };
+            curFrame = new ImageBuffer() { DataBuffer = eventArgs.GrabResult.Image, Width = eventArgs.GrabResult.Width, Height = eventArgs.GrabResult.Height };
             isNewBuffer = true;
             m_mutex.ReleaseMutex();
             Action<ImageBuffer> action = null;
             // Dequeues one action per frame, so each queued capture gets exactly one image.
             if (actionque.TryDequeue(out action))
-                action?.Invoke(cureFrame);
+                action?.Invoke(curFrame);
 
-            _ContinusEvent?.Invoke(this, cureFrame);// 全局分发
+            _ContinusEvent?.Invoke(this, curFrame);// 全局分发
         }
 
         void OnConnectLoss(object sender, EventArgs eventArgs)
@@ -515,12 +515,12 @@ namespace DordaRel.MixCamera
         /// <summary>
         /// Polls every 10 ms; a time under 10 ms never checks the flag and returns false.
         /// </summary>
-        bool WaitForCondition(int time, ref bool Contition)
+        bool WaitForCondition(int time, ref bool condition)
         {
             int count = time / 10;
             while (count > 0)
             {
-                if (Contition)
+                if (condition)
                     return true;
                 Thread.Sleep(10);
                 count--;

@@ -272,12 +272,12 @@ namespace DordaRel.MixCamera
         /// Polls every 10 ms for time/10 rounds; a time under 10 returns false at once without
         /// checking.
         /// </summary>
-        private bool WaitForCondition(int time, ref bool Contition)
+        private bool WaitForCondition(int time, ref bool condition)
         {
             int tick = time / 10;
             while (tick > 0)
             {
-                if (Contition) return true;
+                if (condition) return true;
                 System.Threading.Thread.Sleep(10);
                 tick--;
             }

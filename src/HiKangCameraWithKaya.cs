@@ -23,7 +23,7 @@ namespace DordaRel.MixCamera
         /// First interface only; when there is none, devices are listed on a default-valued
         /// interface.
         /// </summary>
-        static MyCamera.MV_GENTL_IF_INFO SelectedIteface;
+        static MyCamera.MV_GENTL_IF_INFO SelectedInterface;
         /// <summary>
         /// 获取系统可连接相机
         /// </summary>
@@ -48,11 +48,11 @@ namespace DordaRel.MixCamera
 
             if (0 != m_stIFInfoList.nInterfaceNum)
             {
-                SelectedIteface = (MyCamera.MV_GENTL_IF_INFO)Marshal.PtrToStructure(m_stIFInfoList.pIFInfo[0], typeof(MyCamera.MV_GENTL_IF_INFO));
+                SelectedInterface = (MyCamera.MV_GENTL_IF_INFO)Marshal.PtrToStructure(m_stIFInfoList.pIFInfo[0], typeof(MyCamera.MV_GENTL_IF_INFO));
             }
 
             // ch:创建设备列表 | en:Create Device List
-            nRet = MyCamera.MV_CC_EnumDevicesByGenTL_NET(ref SelectedIteface, ref m_stDeviceList);
+            nRet = MyCamera.MV_CC_EnumDevicesByGenTL_NET(ref SelectedInterface, ref m_stDeviceList);
             if (MyCamera.MV_OK != nRet)
             {
                 System.Diagnostics.Debug.WriteLine("Enumerate devices fail!");

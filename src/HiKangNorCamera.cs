@@ -103,9 +103,9 @@ namespace DordaRel.MixCamera
                 }
             }
             // A device already opened exclusively elsewhere is rejected here, before creation.
-            bool isvail = MyCamera.MV_CC_IsDeviceAccessible_NET(ref device, MyCamera.MV_ACCESS_Exclusive);
+            bool isAccessible = MyCamera.MV_CC_IsDeviceAccessible_NET(ref device, MyCamera.MV_ACCESS_Exclusive);
 
-            if (!isvail) return isvail;
+            if (!isAccessible) return isAccessible;
             // ch:创建设备 | en:Create device
             nRet = m_pMyCamera.MV_CC_CreateDevice_NET(ref device);
             if (nRet != MyCamera.MV_OK)

@@ -134,10 +134,10 @@ namespace DordaRel.MixCamera
             // where the palette ends.
             int startPos = ReadData(memoryStream, 10, 4);
             // 修改调色版 
-            int palleteStart = 14 + 40;
-            int palleteEnd = startPos;
+            int paletteStart = 14 + 40;
+            int paletteEnd = startPos;
             int k = 0;
-            for (int ncolorpos = palleteStart; ncolorpos < palleteEnd; ncolorpos += 4)
+            for (int ncolorpos = paletteStart; ncolorpos < paletteEnd; ncolorpos += 4)
             {
                 // Entry k becomes gray level k in blue, green, red, reserved order.
                 byte[] line = new byte[] { (byte)k, (byte)k, (byte)k, (byte)0 };
