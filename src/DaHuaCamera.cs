@@ -131,7 +131,7 @@ namespace DordaRel.MixCamera
                 return false;
             }
             _dev = dev;
-            _dev.ConnectionLost += new System.EventHandler<System.EventArgs>(OnConnectLoss);
+            _dev.ConnectionLost += OnConnectLoss;
             bool res = _dev.Open();
             if (!res)
             {

@@ -155,7 +155,6 @@ namespace DordaRel.MixCamera
                     sw.Stop();
                     Debug.WriteLine($"set triger using{sw.ElapsedMilliseconds} ms");
                     sw.Start();
-                    sw.Start();
                 }
                 //获取曝光时间
                 MyCamera.MVCC_FLOATVALUE stParam = new MyCamera.MVCC_FLOATVALUE();

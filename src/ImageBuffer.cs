@@ -120,8 +120,6 @@ namespace DordaRel.MixCamera
                 return;
             }
 
-            int width = Width;
-            int height = Height;
             bitmap = new Bitmap(Width, Height, PixelFormat.Format8bppIndexed);
             MemoryStream memoryStream = new MemoryStream();
             bitmap.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Bmp);
